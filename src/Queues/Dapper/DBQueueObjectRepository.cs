@@ -73,7 +73,7 @@ namespace CaldeDor.Repositories.Queues.Dapper
         public DBQueueObjectRepository(string connectionString, string tableName)
         {
             Ensure.Argument.NotNullOrEmpty(connectionString, "connectionString");
-            Ensure.Argument.NotNullOrEmpty(connectionString, "tableName");
+            Ensure.Argument.NotNullOrEmpty(tableName, "tableName");
 
             _mainConnectionString = connectionString;
             // Procedure names are derived from the table name, e.g. "Orders" gives "Orders_Create"

@@ -1,0 +1,9 @@
+namespace CaldeDor.Repositories
+{
+    /// <summary>
+    /// Base of every repository
+    /// </summary>
+    public abstract class RepositoryBase
+    {
+    }
+}

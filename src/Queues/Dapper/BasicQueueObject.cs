@@ -1,0 +1,9 @@
+namespace CaldeDor.Repositories.Queues
+{
+    /// <summary>
+    /// Queue object of QueueRepositoryBase
+    /// </summary>
+    public class BasicQueueObject : QueueObjectBase
+    {
+    }
+}
