@@ -291,10 +291,12 @@ namespace SqlServerStandIn
                 for (int i = 0; i < row.Length; i++)
                 {
                     if (set.Types[i] == null && row[i] != DBNull.Value)
-                        set.Types[i] = reader.GetDataTypeName(i).ToLowerInvariant();
+                        set.Types[i] = Kind(reader.GetDataTypeName(i).ToLowerInvariant());
                 }
                 set.Rows.Add(row);
             }
+            for (int i = 0; i < set.Types.Length; i++)
+                set.Types[i] = set.Types[i] ?? "text";
             return set;
         }
 
@@ -356,7 +358,6 @@ namespace SqlServerStandIn
             {
                 w.Write(0);
                 w.Write((short)1);
-                set.Types[i] = Kind(set.Types[i] ?? "text");
                 w.Write(set.Types[i] switch
                 {
                     "guid" => new byte[] { 0x24, 0x10 },
