@@ -50,8 +50,8 @@ namespace CaldeDor.Repositories.Dapper
         protected string reportsConnectionString;
         /// <summary>
         /// These statics exist once per closed T and are shared by all instances. Once filled,
-        /// GetByID and GetAll read only from them, and nothing in this class changes them after
-        /// that.
+        /// GetByID and GetAll read only from them, and each write through this class loads them
+        /// again.
         /// </summary>
         protected static Dictionary<Guid, T> CacheDictionary;
         protected static List<T> CacheList;
@@ -114,6 +114,22 @@ namespace CaldeDor.Repositories.Dapper
             }
         }
 
+        /// <summary>
+        /// After a write, drops a filled cache and loads it again, so cached reads see the change.
+        /// </summary>
+        void RefreshCache()
+        {
+            lock (obj)
+            {
+                if (CacheList != null)
+                {
+                    CacheList = null;
+                    CacheDictionary = null;
+                    CacheAllValues();
+                }
+            }
+        }
+
         protected virtual string IdentityName { get { return "id"; } }
         protected virtual string EntityTableName { get { return EntityType.Name; } }
         /// <summary>
@@ -147,6 +163,7 @@ namespace CaldeDor.Repositories.Dapper
 
             string statement = GetCreateStatement();
             DapperHelper.ExecuteAction(MainConnection, c => c.Execute(statement, entity));
+            RefreshCache();
         }
 
         public override void Update(T entity, Guid userID)
@@ -155,6 +172,7 @@ namespace CaldeDor.Repositories.Dapper
 
             string statement = GetUpdateStatement();
             DapperHelper.ExecuteAction(MainConnection, c => c.Execute(statement, entity));
+            RefreshCache();
         }
 
         /// <summary>
@@ -170,6 +188,7 @@ namespace CaldeDor.Repositories.Dapper
             p1.Add("currentUserID", userID);
             p1.Add("lastSavedDate", DateTime.UtcNow);
             DapperHelper.ExecuteAction(MainConnection, c => c.Execute(statement, p1));
+            RefreshCache();
         }
 
         /// <summary>
@@ -243,6 +262,7 @@ namespace CaldeDor.Repositories.Dapper
             var updateExec = updateNewValues + setNewValues + updateCondition;
 
             DapperHelper.ExecuteAction(MainConnection, c => c.Execute(updateExec, parameters));
+            RefreshCache();
         }
 
 

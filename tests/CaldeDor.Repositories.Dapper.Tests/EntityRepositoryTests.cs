@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using Dapper;
 using Xunit;
 
@@ -173,11 +174,27 @@ namespace CaldeDor.Repositories.Dapper.Tests
 
             var cached = new CachedGadgetRepository();
             cached.Initialize(_connectionString);
-            gadgets.DeleteByID(gadget.ID, _user);
+            using (var connection = new SqlConnection(_connectionString))
+            {
+                connection.Execute("UPDATE [Gadget] SET [Name] = @name WHERE [id] = @id", new { id = gadget.ID, name = "Changed" });
+            }
 
             Assert.Equal("Lamp", cached.GetByID(gadget.ID).Name);
             Assert.Contains(cached.GetAll(), g => g.ID == gadget.ID);
             Assert.Null(cached.GetByID(Guid.NewGuid()));
+
+            // Writes through any repository of the type load the cache again.
+            var added = new Gadget { Name = "Desk" };
+            gadgets.Create(added, _user);
+            Assert.Contains(cached.GetAll(), g => g.ID == added.ID);
+            added.Name = "Chair";
+            cached.Update(added, _user);
+            Assert.Equal("Chair", cached.GetByID(added.ID).Name);
+            gadgets.Patch(added.ID, new Delta<Gadget> { { "Name", "Stool" } }, _user);
+            Assert.Equal("Stool", cached.GetByID(added.ID).Name);
+            gadgets.DeleteByID(gadget.ID, _user);
+            Assert.Null(cached.GetByID(gadget.ID));
+            Assert.DoesNotContain(cached.GetAll(), g => g.ID == gadget.ID);
         }
 
         [Fact]
