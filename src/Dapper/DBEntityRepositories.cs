@@ -90,7 +90,7 @@ namespace CaldeDor.Repositories.Dapper
             }
         }
         #endregion
-        private static readonly object obj = new object();
+        private static readonly object cacheLock = new object();
         /// <summary>
         /// Double-checked lock per closed T. The second check stops a thread that waited on the
         /// lock from overwriting a cache another thread already filled. GetAll queries the database
@@ -100,7 +100,7 @@ namespace CaldeDor.Repositories.Dapper
         {
             if (CacheList == null)
             {
-                lock (obj)
+                lock (cacheLock)
                 {
                     var list = GetAll();
                     if (CacheList == null)
@@ -119,7 +119,7 @@ namespace CaldeDor.Repositories.Dapper
         /// </summary>
         void RefreshCache()
         {
-            lock (obj)
+            lock (cacheLock)
             {
                 if (CacheList != null)
                 {
@@ -182,12 +182,12 @@ namespace CaldeDor.Repositories.Dapper
         public override void DeleteByID(Guid id, Guid userID)
         {
             string statement = string.Format("UPDATE [{0}] SET [isDeleted] = @isDeleted, lastSavedBy = @currentUserID, lastSavedDate = @lastSavedDate WHERE [{1}] = @{1}", EntityTableName, IdentityName);
-            var p1 = new DynamicParameters();
-            p1.Add(IdentityName, id);
-            p1.Add("isDeleted", 1);
-            p1.Add("currentUserID", userID);
-            p1.Add("lastSavedDate", DateTime.UtcNow);
-            DapperHelper.ExecuteAction(MainConnection, c => c.Execute(statement, p1));
+            var parameters = new DynamicParameters();
+            parameters.Add(IdentityName, id);
+            parameters.Add("isDeleted", 1);
+            parameters.Add("currentUserID", userID);
+            parameters.Add("lastSavedDate", DateTime.UtcNow);
+            DapperHelper.ExecuteAction(MainConnection, c => c.Execute(statement, parameters));
             RefreshCache();
         }
 
@@ -339,16 +339,16 @@ namespace CaldeDor.Repositories.Dapper
         {
             var insert = "INSERT INTO [" + EntityTableName + "]";
             var names = new StringBuilder("(");
-            var params1 = new StringBuilder(" VALUES (");
+            var values = new StringBuilder(" VALUES (");
             int count = properties.Length;
             names.Append("[isDeleted],");
-            params1.Append("0,");
+            values.Append("0,");
             for (int i = 0; i < count; i++)
             {
                 if (i > 0)
                 {
                     names.Append(",");
-                    params1.Append(",");
+                    values.Append(",");
                 }
 
                 if (properties[i].Name.IsIgnoreCaseEqual(IdentityName))
@@ -360,17 +360,17 @@ namespace CaldeDor.Repositories.Dapper
                     names.Append("[" + properties[i].Name + "]");
                 }
 
-                params1.Append("@" + properties[i].Name);
+                values.Append("@" + properties[i].Name);
 
                 // Closing parentheses are added inside the last iteration.
                 if (i == count - 1)
                 {
                     names.Append(")");
-                    params1.Append(")");
+                    values.Append(")");
                 }
             }
 
-            return insert + names + params1;
+            return insert + names + values;
         }
 
         /// Return the create statement (insert statement) for this entity type
