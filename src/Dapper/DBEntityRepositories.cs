@@ -36,7 +36,7 @@ namespace CaldeDor.Repositories.Dapper
             });
 
             // ToArray copies, so callers get a fresh array and cannot alter the cached dictionary.
-            return propertyInfos.Values.ToArray<PropertyInfo>();
+            return propertyInfos.Values.ToArray();
         }
     }
 
@@ -145,7 +145,7 @@ namespace CaldeDor.Repositories.Dapper
         {
             mainConnectionString = mainConnString;
             reportsConnectionString = reportsConnString;
-            var cache = (CacheAllAttribute)GetType().GetCustomAttributes(typeof(CacheAllAttribute), false).FirstOrDefault();
+            var cache = GetType().GetCustomAttributes(typeof(CacheAllAttribute), false).FirstOrDefault();
             if (cache != null)
             {
                 CacheAllValues();
@@ -249,7 +249,7 @@ namespace CaldeDor.Repositories.Dapper
 
             foreach (var s in setData.Where(p => IsPatchableKey(p)))
             {
-                setNewValues.Append((", [" + s.Key + "] = @" + s.Key));
+                setNewValues.Append(", [" + s.Key + "] = @" + s.Key);
                 parameters.Add(s.Key, s.Value);
             }
 
